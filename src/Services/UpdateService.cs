@@ -20,7 +20,15 @@ namespace Sysavan.Services
 
     public static class UpdateService
     {
-        private static readonly string UpdateUrl = "https://updates.example/update_info.json";
+        private static readonly string DefaultUpdateUrl = "https://updates.example/update_info.json";
+        private static string UpdateUrl
+        {
+            get
+            {
+                string url = ConfigService.ReadConfig("url actualizaciones");
+                return string.IsNullOrWhiteSpace(url) ? DefaultUpdateUrl : url;
+            }
+        }
         public static readonly string CurrentVersion = "3.0.0";
         private static readonly HttpClient client = new HttpClient();
 
