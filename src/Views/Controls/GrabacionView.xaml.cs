@@ -148,7 +148,7 @@ namespace Sysavan.Views.Controls
             string señal = ConfigService.ReadConfig("sign") ?? "Sin señal";
             // With no mode configured, the GoPro path is used, and the "estado" and "sign" values
             // read above are kept.
-            var modo = ConfigService.ReadConfig("modo_camara")?.ToLower() ?? "gopro";
+            var modo = ConfigService.ReadConfig("tipo de camara")?.ToLower() ?? "gopro";
 
             if (modo == "iphone")
             {
