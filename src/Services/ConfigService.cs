@@ -164,7 +164,7 @@ namespace Sysavan.Services
                         {"Duración", "10"},
                         {"Duración final", "10"},
                         {"Efecto boomerang", "0"},
-                        {"Compresión de video", "Más rápido / Menos compresión"},
+                        {"Compresión de video", "Más rápido, menos compresión"},
                         {"Calidad de compresión", "Normal"},
                         {"Calidad de video", "Alta"},
                         {"Codec", "libx264"},
