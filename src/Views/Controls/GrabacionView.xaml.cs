@@ -538,6 +538,7 @@ namespace Sysavan.Views.Controls
                     if (BtnDetener != null) BtnDetener.IsEnabled = false;
                 });
 
+                bool completado = false;
                 await _ffmpegService.RenderizarVideoAsync(
                     inputVideo,
                     (step, msg) =>
@@ -547,8 +548,10 @@ namespace Sysavan.Views.Controls
                             if (LblInfoMessage != null) LblInfoMessage.Text = "Renderizando: " + msg;
                         });
                     },
-                    () => { }
+                    () => { completado = true; }
                 );
+                // The service reports a failure through "Error" without calling onComplete.
+                if (!completado) throw new Exception("el renderizado no se completó");
 
                 // This is changed under the render lock, so only one render updates it at a time.
                 _sharedVideosRenderizadosCount++;
