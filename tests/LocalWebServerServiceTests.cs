@@ -2,7 +2,6 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Net.Http;
-using System.Net.Sockets;
 using System.Text.RegularExpressions;
 using System.Threading.Tasks;
 using Sysavan.Services;
@@ -23,10 +22,7 @@ namespace Sysavan.Tests
             File.WriteAllText(Path.Combine(editados, "notas.txt"), "no es video");
             ConfigService.UpdateConfig("Carpeta Editados", editados);
 
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
+            int port = TestEnvironment.FreePort();
 
             LocalWebServerService.StartServer(port);
             try

@@ -1,5 +1,4 @@
 using System.Net;
-using System.Net.Sockets;
 using System.Text;
 using System.Threading.Tasks;
 using Sysavan.Services;
@@ -19,19 +18,10 @@ namespace Sysavan.Tests
             Assert.False(UpdateService.IsNewerVersion("3.x", "3.0.0"));
         }
 
-        private static int FreePort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         [Fact]
         public async Task ChecksTheServerOfTheSetting()
         {
-            int port = FreePort();
+            int port = TestEnvironment.FreePort();
             string url = $"http://127.0.0.1:{port}/update_info.json";
             using (var server = new HttpListener())
             {

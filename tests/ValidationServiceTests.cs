@@ -1,7 +1,5 @@
 using System;
 using System.IO;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading.Tasks;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
@@ -50,15 +48,6 @@ namespace Sysavan.Tests
 
         private static void Store(LicenseState state) => File.WriteAllText(StatePath, JsonConvert.SerializeObject(state));
 
-        private static int ClosedLoopbackPort()
-        {
-            var listener = new TcpListener(IPAddress.Loopback, 0);
-            listener.Start();
-            int port = ((IPEndPoint)listener.LocalEndpoint).Port;
-            listener.Stop();
-            return port;
-        }
-
         [Fact]
         public async Task ActivationIsRefusedByTheStandInAndStoresNothing()
         {
@@ -84,7 +73,7 @@ namespace Sysavan.Tests
         [Fact]
         public async Task UnreachableServerGivesSpanishMessageAndSyncKeepsTheState()
         {
-            ConfigService.UpdateConfig("url licencias", "http://127.0.0.1:" + ClosedLoopbackPort() + "/api");
+            ConfigService.UpdateConfig("url licencias", "http://127.0.0.1:" + TestEnvironment.FreePort() + "/api");
 
             var ex = await Assert.ThrowsAsync<Exception>(() => ValidationService.ActivateLicenseAsync("ABCD-1234-EFGH", "cliente@example.com"));
             Assert.StartsWith("No se pudo conectar con el servidor de licencias", ex.Message);
