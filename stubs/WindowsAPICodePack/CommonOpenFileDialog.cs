@@ -44,7 +44,11 @@ namespace Microsoft.WindowsAPICodePack.Dialogs
 
         private class Owner : IWin32Window
         {
-            public Owner(IntPtr handle) { Handle = handle; }
+            public Owner(IntPtr handle)
+            {
+                Handle = handle;
+            }
+
             public IntPtr Handle { get; }
         }
     }
