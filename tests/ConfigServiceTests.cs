@@ -74,6 +74,9 @@ namespace Sysavan.Tests
 
                 ConfigService.UpdateConfig("Duración", "-3");
                 Assert.Equal(24.0, ConfigService.GetDuracionFinalVideoEstimada());
+
+                ConfigService.UpdateConfig("Duración", "12,5");
+                Assert.Equal(24.0, ConfigService.GetDuracionFinalVideoEstimada());
             }
             finally
             {

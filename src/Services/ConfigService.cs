@@ -517,9 +517,9 @@ namespace Sysavan.Services
                 
                 // 2. Leer la duración objetivo general
                 string durObj = ReadConfig("Duración") ?? "10";
-                // Values are parsed with the invariant culture, so "7,5" is not read as 7.5. A
-                // non-positive or unreadable value falls back to 10.
-                if (!double.TryParse(durObj, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out double targetDuration) || targetDuration <= 0)
+                // Values are parsed with the invariant culture and no thousands separator, so "7,5"
+                // is unreadable. A non-positive or unreadable value falls back to 10.
+                if (!double.TryParse(durObj, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out double targetDuration) || targetDuration <= 0)
                     targetDuration = 10.0;
 
                 // 3. Cargar velocidades de los efectos activos

@@ -35,7 +35,8 @@ namespace Sysavan.Services
                 _isRunning = true;
                 // The token is captured while the lock is held, so Stop can cancel it and null the
                 // field without affecting the running loop.
-                Task.Run(() => SyncLoopAsync(_cts.Token));
+                var token = _cts.Token;
+                Task.Run(() => SyncLoopAsync(token));
                 Console.WriteLine("[DriveSync] Servicio de sincronización iniciado.");
             }
         }

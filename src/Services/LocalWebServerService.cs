@@ -53,7 +53,10 @@ namespace Sysavan.Services
                 catch (Exception ex)
                 {
                     Console.WriteLine($"[LocalWebServer] Error iniciando servidor en puerto {port}: {ex.Message}");
+                    _tcpListener?.Stop();
                     _tcpListener = null;
+                    _cts.Dispose();
+                    _cts = null;
                 }
             }
         }
@@ -331,7 +334,7 @@ namespace Sysavan.Services
                     sb.AppendLine("<div class='card'>");
                     sb.AppendLine($"<video controls playsinline preload='metadata' src='/video/{encodedName}'></video>");
                     sb.AppendLine($"<div class='card-body'>");
-                    sb.AppendLine($"<a class='btn-download' href='/video/{encodedName}' download='{file.Name}'>Descargar Video</a>");
+                    sb.AppendLine($"<a class='btn-download' href='/video/{encodedName}' download='{WebUtility.HtmlEncode(file.Name)}'>Descargar Video</a>");
                     sb.AppendLine("</div>");
                     sb.AppendLine("</div>");
                 }
@@ -389,7 +392,12 @@ namespace Sysavan.Services
             var fileInfo = new FileInfo(filePath);
             long totalFileSize = fileInfo.Length;
 
-            // Calcular rangos de envío
+            // Calcular rangos de envío; "bytes=-N" pide los últimos N bytes
+            if (rangeStart == null && rangeEnd != null)
+            {
+                rangeStart = Math.Max(0L, totalFileSize - rangeEnd.Value);
+                rangeEnd = null;
+            }
             long start = rangeStart ?? 0L;
             long end = rangeEnd ?? totalFileSize - 1L;
 
@@ -398,6 +406,11 @@ namespace Sysavan.Services
 
             long contentLength = (end - start) + 1;
             bool isPartialContent = rangeStart != null || rangeEnd != null;
+            if (isPartialContent && end < start)
+            {
+                await SendResponseAsync(stream, 416, "Range Not Satisfiable", "text/plain", Encoding.UTF8.GetBytes("Rango no válido"));
+                return;
+            }
 
             // Construir Cabecera HTTP de Respuesta
             var sb = new StringBuilder();

@@ -38,6 +38,7 @@ namespace Sysavan.Services
                         (DateTime.Now - info.CreationTime).TotalDays >= maxDays)
                     {
                         File.WriteAllText(logFile, string.Empty, Encoding.UTF8);
+                        File.SetCreationTime(logFile, DateTime.Now);
                         LogInfo($"Registro de logs limpiado automáticamente tras cumplirse el ciclo de {maxDays} días.");
                     }
                 }

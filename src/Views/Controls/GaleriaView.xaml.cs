@@ -15,6 +15,7 @@ namespace Sysavan.Views.Controls
         private int currentPage = 1;
         private int pageSize = 12;
         private string[] allFiles = new string[0];
+        private int renderVersion = 0;
 
         public GaleriaView()
         {
@@ -46,11 +47,12 @@ namespace Sysavan.Views.Controls
 
         /// <summary>
         /// async void so each missing thumbnail can be awaited in turn; the page fills card by
-        /// card, and a second call before the first finishes leaves both adding cards to the same
-        /// grid.
+        /// card, and a second call before the first finishes makes the first one stop adding
+        /// cards.
         /// </summary>
         private async void RenderCurrentPage()
         {
+            int version = ++renderVersion;
             WpGaleria.Children.Clear();
             var fadeIn = new DoubleAnimation { From = 0, To = 1, Duration = TimeSpan.FromSeconds(0.25) };
             WpGaleria.BeginAnimation(UIElement.OpacityProperty, fadeIn);
@@ -96,7 +98,7 @@ namespace Sysavan.Views.Controls
                 string thumbPath = Path.Combine(tempDir, fileName);
                 
                 // Only an existing thumbnail file is trusted; a thumbnail left half-written by an
-                // interrupted run is reused as is.
+                // interrupted run fails to load below and is deleted so the next load makes it again.
                 if (!File.Exists(thumbPath))
                 {
                     // Generate in thread so we don't freeze UI
@@ -119,8 +121,11 @@ namespace Sysavan.Views.Controls
                             };
                             p.Start();
                             p.WaitForExit();
+                            p.Dispose();
                         } catch {}
                     });
+                    // A newer page load cleared the grid while this thumbnail was made.
+                    if (version != renderVersion) return;
                 }
 
                 var card = new Border
@@ -138,15 +143,28 @@ namespace Sysavan.Views.Controls
                 card_grid.RowDefinitions.Add(new RowDefinition { Height = new GridLength(1, GridUnitType.Star) });
                 
                 // Checked again because the ffmpeg run above may have failed to write the file.
+                bool thumbLoaded = false;
+                var bi = new System.Windows.Media.Imaging.BitmapImage();
                 if (File.Exists(thumbPath))
                 {
-                    var bi = new System.Windows.Media.Imaging.BitmapImage();
                     bi.BeginInit();
                     bi.UriSource = new Uri(thumbPath);
                     // OnLoad reads the whole image at EndInit and releases the file, so the cached
                     // thumbnail is not kept locked.
                     bi.CacheOption = System.Windows.Media.Imaging.BitmapCacheOption.OnLoad;
-                    bi.EndInit();
+                    try
+                    {
+                        bi.EndInit();
+                        thumbLoaded = true;
+                    }
+                    catch (Exception ex)
+                    {
+                        LogService.LogError("Miniatura dañada, se volverá a generar: " + thumbPath, ex);
+                        try { File.Delete(thumbPath); } catch { }
+                    }
+                }
+                if (thumbLoaded)
+                {
                     var img = new Image
                     {
                         Source = bi,

@@ -296,11 +296,11 @@ namespace Sysavan.Views.Controls
                     bool success = await _cameraControlService.StartRecordingAsync();
                     if (success)
                     {
-                        // Invariant culture is tried first, so "12.5" gives 12.5. Then the current
-                        // culture is tried, which can accept "12,5". Failing both, or a value
-                        // below 1, gives 10 seconds.
+                        // Invariant culture is tried first, without thousands separators, so "12.5"
+                        // gives 12.5. Then the current culture is tried, which can accept "12,5".
+                        // Failing both, or a value below 1, gives 10 seconds.
                         string durStr = ConfigService.ReadConfig("Duración") ?? ConfigService.ReadConfig("Duración final") ?? "10";
-                        if (!double.TryParse(durStr, System.Globalization.NumberStyles.Any, System.Globalization.CultureInfo.InvariantCulture, out _recordingDuration))
+                        if (!double.TryParse(durStr, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _recordingDuration))
                         {
                             if (!double.TryParse(durStr, out _recordingDuration))
                                 _recordingDuration = 10.0;

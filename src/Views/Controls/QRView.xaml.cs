@@ -274,8 +274,13 @@ namespace Sysavan.Views.Controls
             await Task.Delay(3000);
 
             // A stop or newer start bumped the id; this run must not clear _isStartingServer or
-            // touch the UI that the newer action owns.
-            if (sessionId != _activationSessionId) return;
+            // touch the UI that the newer action owns. A stop that ran while the hotspot was still
+            // starting found nothing to stop, so it runs again once the box is off.
+            if (sessionId != _activationSessionId)
+            {
+                if (ChkServidorLocal.IsChecked != true) DesactivarServidorLocal();
+                return;
+            }
 
             _isStartingServer = false;
 

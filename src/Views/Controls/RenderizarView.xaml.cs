@@ -27,15 +27,15 @@ namespace Sysavan.Views.Controls
             InitializeComponent();
             
             // Cargar cola persistida si existe
-            LoadQueue();
+            bool colaLeida = LoadQueue();
             
             // Items added by LoadQueue before this binding still appear, because the control reads
             // the whole collection when it is bound.
             ItemsVideos.ItemsSource = _batchList;
             ActualizarVistaLista();
             // Saving right after loading rewrites the file with only the entries that were
-            // restored, so skipped lines drop out of it.
-            SaveQueue();
+            // restored, so skipped lines drop out of it. A file that could not be read is kept.
+            if (colaLeida) SaveQueue();
         }
 
         private void SaveQueue()
@@ -56,7 +56,7 @@ namespace Sysavan.Views.Controls
             catch { }
         }
 
-        private void LoadQueue()
+        private bool LoadQueue()
         {
             try
             {
@@ -82,8 +82,13 @@ namespace Sysavan.Views.Controls
                     ActualizarVistaLista();
                     SaveQueue();
                 }
+                return true;
             }
-            catch { }
+            catch (Exception ex)
+            {
+                LogService.LogError("Error leyendo la cola de renderizado", ex);
+                return false;
+            }
         }
 
         private void ActualizarVistaLista()
@@ -368,7 +373,7 @@ namespace Sysavan.Views.Controls
             SaveQueue();
             
             LblStatus.Text = $"Tanda completada: {completados} de {total} videos procesados con éxito.";
-            LblProgresoNumerico.Text = $"{completados} de {total} completados (100%)";
+            LblProgresoNumerico.Text = $"{completados} de {total} completados ({Math.Round((double)completados / total * 100.0)}%)";
             TxtBtnRender.Text = "INICIAR RENDERIZADO";
 
             // The sync is triggered once per batch, after the loop, whether it ended normally, by

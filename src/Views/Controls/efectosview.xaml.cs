@@ -475,9 +475,10 @@ namespace Sysavan.Views.Controls
         /// <summary>
         /// Writes one plain-text line per segment, "start end speed", despite the .json name. Start
         /// and end are fractions of the clip from 0.0 to 1.0, and all numbers use invariant culture
-        /// so the file reads the same on any locale. The file is overwritten each time.
+        /// so the file reads the same on any locale. The file is overwritten each time. Returns false
+        /// when the file could not be written.
         /// </summary>
-        private void SaveEffects()
+        private bool SaveEffects()
         {
             try
             {
@@ -493,10 +494,13 @@ namespace Sysavan.Views.Controls
                         sw.WriteLine($"{origS.ToString("F1", CultureInfo.InvariantCulture)} {origE.ToString("F1", CultureInfo.InvariantCulture)} {speed.ToString("F2", CultureInfo.InvariantCulture)}");
                     }
                 }
+                return true;
             }
             catch (Exception ex)
             {
                 Console.WriteLine("[EfectosView] Error guardando efectos.json: " + ex.Message);
+                LogService.LogError("Error guardando efectos.json", ex);
+                return false;
             }
         }
 
@@ -611,7 +615,11 @@ namespace Sysavan.Views.Controls
             else if (CmbCodec.SelectedIndex == 2) ConfigService.UpdateConfig("Codec", "h264_amf");
             else if (CmbCodec.SelectedIndex == 3) ConfigService.UpdateConfig("Codec", "h264_qsv");
 
-            SaveEffects();
+            if (!SaveEffects())
+            {
+                CustomMessageBox.Show("No se pudo guardar la curva de tiempos (efectos.json). Verifica que la carpeta de configuración se pueda escribir.", "Error", MessageBoxButton.OK, MessageBoxImage.Error);
+                return;
+            }
 
             CustomMessageBox.Show("Configuración de render y curva de tiempos guardada correctamente.", "Sysavan", MessageBoxButton.OK, MessageBoxImage.Information);
         }

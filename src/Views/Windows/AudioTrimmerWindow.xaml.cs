@@ -14,8 +14,8 @@ namespace Sysavan.Views.Windows
     public partial class AudioTrimmerWindow : Window
     {
         /// <summary>
-        /// Source file for the whole window; the reader opened from it feeds the waveform scan, the
-        /// duration and playback alike.
+        /// Source file for the whole window; the reader opened from it feeds the duration and
+        /// playback, and the waveform scan opens a reader of its own.
         /// </summary>
         private string _audioPath;
         private AudioFileReader _audioReader;
@@ -121,16 +121,17 @@ namespace Sysavan.Views.Windows
         {
             await Task.Run(() =>
             {
+                // Playback and closing the window use _audioReader, so the scan reads its own.
+                using var scanReader = new AudioFileReader(_audioPath);
                 // The read buffer holds one second of interleaved samples, so each peak stands for
                 // about one second of audio (44100 Hz stereo gives 88200 floats per read).
-                int bufferSize = _audioReader.WaveFormat.SampleRate * _audioReader.WaveFormat.Channels;
+                int bufferSize = scanReader.WaveFormat.SampleRate * scanReader.WaveFormat.Channels;
                 float[] scratchBuffer = new float[bufferSize];
                 int bytesRead;
 
-                // The scan reads the same reader that playback uses, so it starts from the
-                // beginning and rewinds when done, leaving playback to set its own position.
-                _audioReader.Position = 0;
-                while ((bytesRead = _audioReader.Read(scratchBuffer, 0, scratchBuffer.Length)) > 0)
+                // The scan starts from the beginning and rewinds when done.
+                scanReader.Position = 0;
+                while ((bytesRead = scanReader.Read(scratchBuffer, 0, scratchBuffer.Length)) > 0)
                 {
                     float peak = 0;
                     for (int i = 0; i < bytesRead; i++)
@@ -142,7 +143,7 @@ namespace Sysavan.Views.Windows
                     }
                     _waveformPeaks.Add(peak);
                 }
-                _audioReader.Position = 0;
+                scanReader.Position = 0;
             });
         }
 
