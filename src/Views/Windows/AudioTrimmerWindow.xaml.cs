@@ -129,8 +129,6 @@ namespace Sysavan.Views.Windows
                 float[] scratchBuffer = new float[bufferSize];
                 int bytesRead;
 
-                // The scan starts from the beginning and rewinds when done.
-                scanReader.Position = 0;
                 while ((bytesRead = scanReader.Read(scratchBuffer, 0, scratchBuffer.Length)) > 0)
                 {
                     float peak = 0;
@@ -143,7 +141,6 @@ namespace Sysavan.Views.Windows
                     }
                     _waveformPeaks.Add(peak);
                 }
-                scanReader.Position = 0;
             });
         }
 
