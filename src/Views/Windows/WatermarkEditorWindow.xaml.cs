@@ -69,7 +69,7 @@ namespace Sysavan.Views.Windows
                     double canvasRatio = VideoCanvas.Width / VideoCanvas.Height;
                     // Uses pixel dimensions, not DIPs, so a 96-vs-144 DPI file gives the same
                     // ratio. A zero PixelHeight yields Infinity or NaN here.
-                    double imgRatio = (double)bitmap.PixelWidth / (double)bitmap.PixelHeight;
+                    double imgRatio = (double)bitmap.PixelWidth / bitmap.PixelHeight;
 
                     // Fits the image inside the frame: a wider image spans full width, e.g.
                     // 2000x500 (ratio 4) on 1080x1920 gives 1080x270; otherwise full height.
@@ -122,7 +122,7 @@ namespace Sysavan.Views.Windows
         private void BtnZoomOut_Click(object sender, RoutedEventArgs e)
         {
             // Exactly 1/1.1 so one zoom-out undoes one zoom-in, up to floating-point rounding.
-            double scale = 0.9090909090909091; // Reducir un ~10% (inverso de 1.1)
+            double scale = 1.0 / 1.1; // Reducir un ~10% (inverso de 1.1)
 
             double newW = OverlayImage.Width * scale;
             double newH = OverlayImage.Height * scale;
