@@ -127,12 +127,12 @@ namespace Sysavan.Views.Windows
                 // about one second of audio (44100 Hz stereo gives 88200 floats per read).
                 int bufferSize = scanReader.WaveFormat.SampleRate * scanReader.WaveFormat.Channels;
                 float[] scratchBuffer = new float[bufferSize];
-                int bytesRead;
+                int samplesRead;
 
-                while ((bytesRead = scanReader.Read(scratchBuffer, 0, scratchBuffer.Length)) > 0)
+                while ((samplesRead = scanReader.Read(scratchBuffer, 0, scratchBuffer.Length)) > 0)
                 {
                     float peak = 0;
-                    for (int i = 0; i < bytesRead; i++)
+                    for (int i = 0; i < samplesRead; i++)
                     {
                         // Samples are floats in the range -1 to 1; the absolute maximum gives a
                         // peak from 0 to 1 that scales directly to the canvas height.
