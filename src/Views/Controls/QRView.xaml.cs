@@ -13,12 +13,12 @@ using Microsoft.WindowsAPICodePack.Dialogs;
 
 namespace Sysavan.Views.Controls
 {
+    /// <summary>
+    /// Panel that keeps the local server (hotspot plus web gallery) and Drive sync mutually
+    /// exclusive, shows their QR codes and saves them as PNG files.
+    /// </summary>
     public partial class QRView : UserControl
     {
-        /// <summary>
-        /// Panel that keeps the local server (hotspot plus web gallery) and Drive sync mutually
-        /// exclusive, shows their QR codes and saves them as PNG files.
-        /// </summary>
         private readonly QRService _qrService;
         /// <summary>
         /// Tested by the URL box's TextChanged handler but never set here, so every edit that
