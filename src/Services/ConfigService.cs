@@ -27,8 +27,8 @@ namespace Sysavan.Services
         /// </summary>
         public static string GetBaseDir()
         {
-            string pub = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-            string baseDir = Path.Combine(pub, "Sysavan Software");
+            string personalDocs = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+            string baseDir = Path.Combine(personalDocs, "Sysavan Software");
             
             if (!Directory.Exists(baseDir))
             {
@@ -148,9 +148,9 @@ namespace Sysavan.Services
                     string confFile = GetConfigFilePath();
 
                     // Verificar si existen carpetas de evo360 para usarlas por defecto
-                    string pubDocs = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-                    string oldEdit = Path.Combine(pubDocs, "Evo 360 Software", "output", "Editado");
-                    string oldOrig = Path.Combine(pubDocs, "Evo 360 Software", "output", "Original");
+                    string personalDocs = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+                    string oldEdit = Path.Combine(personalDocs, "Evo 360 Software", "output", "Editado");
+                    string oldOrig = Path.Combine(personalDocs, "Evo 360 Software", "output", "Original");
                     // Existing folders under "Evo 360 Software" take priority over the new output
                     // folders, so older installs keep writing where they did before.
                     string defEditPath = Directory.Exists(oldEdit) ? oldEdit : GetDefaultEditedDir();
@@ -316,8 +316,8 @@ namespace Sysavan.Services
                 if (!File.Exists(efPath))
                 {
                     // Copiar desde el antiguo si existe
-                    string pubDocs = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-                    string oldPath = Path.Combine(pubDocs, "Evo 360 Software", "config", "efectos.json");
+                    string personalDocs = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+                    string oldPath = Path.Combine(personalDocs, "Evo 360 Software", "config", "efectos.json");
                     if (File.Exists(oldPath))
                     {
                         // The older file is copied as is, and its lines are parsed later by
@@ -582,8 +582,8 @@ namespace Sysavan.Services
                 if (!File.Exists(efPath))
                 {
                     // Fallback a carpeta legacy de Evo360
-                    string pubDocs = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-                    string oldPath = Path.Combine(pubDocs, "Evo 360 Software", "config", "efectos.json");
+                    string personalDocs = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+                    string oldPath = Path.Combine(personalDocs, "Evo 360 Software", "config", "efectos.json");
                     if (File.Exists(oldPath))
                     {
                         efPath = oldPath;

@@ -111,15 +111,15 @@ namespace Sysavan.Services
                 if (string.IsNullOrWhiteSpace(editedDir) || !Directory.Exists(editedDir))
                 {
                     // Fallback a directorio predeterminado local
-                    string pubDocs = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
-                    string newEdited = Path.Combine(pubDocs, "Sysavan Software", "output", "Editado");
+                    string personalDocs = Environment.GetFolderPath(Environment.SpecialFolder.Personal);
+                    string newEdited = Path.Combine(personalDocs, "Sysavan Software", "output", "Editado");
                     if (Directory.Exists(newEdited))
                     {
                         editedDir = newEdited;
                     }
                     else
                     {
-                        string oldEdited = Path.Combine(pubDocs, "Evo 360 Software", "output", "Editado");
+                        string oldEdited = Path.Combine(personalDocs, "Evo 360 Software", "output", "Editado");
                         if (Directory.Exists(oldEdited))
                         {
                             editedDir = oldEdited;
