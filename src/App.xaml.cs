@@ -1,8 +1,6 @@
-namespace Sysavan {
-
-    /// <summary>
-    /// App
-    /// </summary>
-    public partial class App : System.Windows.Application {
+namespace Sysavan
+{
+    public partial class App : System.Windows.Application
+    {
     }
 }
